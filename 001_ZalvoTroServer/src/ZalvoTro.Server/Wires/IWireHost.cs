@@ -1,0 +1,6 @@
+namespace ZalvoTro.Server.Wires;
+
+public interface IWireHost
+{
+    void Apply(IReadOnlyList<WireSpec> wires);
+}

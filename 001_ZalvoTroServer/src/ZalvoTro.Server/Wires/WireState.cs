@@ -1,0 +1,9 @@
+namespace ZalvoTro.Server.Wires;
+
+public enum WireState
+{
+    Starting,
+    Running,
+    NoDevice,
+    Error
+}
