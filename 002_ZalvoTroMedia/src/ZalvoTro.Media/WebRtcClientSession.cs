@@ -280,7 +280,7 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
         }
 
         var pull = _jitter.Pull();
-        if (pull.Kind == JitterPullKind.Empty)
+        if (pull.Kind == JitterPullKind.Buffering)
         {
             InputActive = false;
             Audible = false;

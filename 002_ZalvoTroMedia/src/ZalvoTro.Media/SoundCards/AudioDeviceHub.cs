@@ -66,7 +66,7 @@ public sealed class AudioDeviceHub : IDisposable
             if (info is null)
             {
                 tap.Detach();
-                tap.SetState(TapState.Missing, _backend.Problem ?? $"the {(tap.Direction == AudioDirection.Input ? "input" : "output")} device '{tap.DeviceName}' is not there");
+                tap.SetState(TapState.DeviceMissing, _backend.Problem ?? $"the {(tap.Direction == AudioDirection.Input ? "input" : "output")} device '{tap.DeviceName}' is not there");
                 continue;
             }
             var key = (info.Direction, info.Id);

@@ -13,9 +13,9 @@ public sealed class DriftResampler
     /// <summary>Multiplier applied to the rate ratio, e.g. 0.0007 for 0.07 per cent.</summary>
     public double Correction { get; set; }
 
-    public DriftResampler(int inputRate, int outputRate) => SetRates(inputRate, outputRate);
+    public DriftResampler(double inputRate, double outputRate) => SetRates(inputRate, outputRate);
 
-    public void SetRates(int inputRate, int outputRate)
+    public void SetRates(double inputRate, double outputRate)
     {
         // Input frames consumed per output frame.
         _nominalStep = (double)inputRate / outputRate;

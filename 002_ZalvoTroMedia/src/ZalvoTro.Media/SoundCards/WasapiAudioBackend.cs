@@ -32,7 +32,7 @@ public sealed class WasapiAudioBackend : IAudioDeviceBackend
         try
         {
             _enumerator = new MMDeviceEnumerator();
-            _notifications = _enumerator.CreateNotificationClient(raiseEvents: false);
+            _notifications = _enumerator.CreateNotificationClient(useSynchronizationContext: false);
             _notifications.DeviceAdded += (_, _) => OnChanged();
             _notifications.DeviceRemoved += (_, _) => OnChanged();
             _notifications.DeviceStateChanged += (_, _) => OnChanged();

@@ -223,7 +223,7 @@ public sealed class LoadTest
         var routes = ids.ToDictionary(
             id => id,
             id => ids.Where(other => other != id)
-                .Select(other => new RouteEntry(other, 1f, Muted: false, IndividuallySelected: true, Gone: false))
+                .Select(other => new RouteEntry(other, 1f, Priority: false, DucksFeeds: true, Ducked: false))
                 .ToArray());
         return new RoutingTable(routes);
     }

@@ -164,7 +164,7 @@ public sealed class MixerEngine : IDisposable
 
     public int SessionCount => _sessions.Length;
 
-    public void AddSession(IAudioPort session, Action<SessionLevels>? onLevels)
+    public void AddSession(IAudioPort session, Action<SessionLevels>? onLevels = null)
     {
         lock (_sessionsLock)
         {
