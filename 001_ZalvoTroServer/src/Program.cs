@@ -8,19 +8,31 @@ using ZalvoTro.Core;
 using ZalvoTro.Media;
 using ZalvoTro.Server;
 using ZalvoTro.Server.Acceptance;
+using ZalvoTro.Media.SoundCards;
 using ZalvoTro.Server.Control;
+using ZalvoTro.Server.Install;
 using ZalvoTro.Server.Licensing;
+using ZalvoTro.Server.Players;
 using ZalvoTro.Server.Signaling;
 using ZalvoTro.Server.Wires;
 
-var options = new ZalvoTroServerOptions();
+args = ServerRestart.WaitForPrevious(args);
+if (Array.IndexOf(args, InstallStep.Argument) is var step and >= 0)
+    return InstallStep.Run(AppContext.BaseDirectory, args.ElementAtOrDefault(step + 1) ?? "");
+var settingsPath = Path.Combine(ZalvoTroServerOptions.FolderHere, "appsettings.json");
+var options = ZalvoTroServerOptions.From(new ConfigurationBuilder()
+    .AddJsonFile(settingsPath, optional: true).AddEnvironmentVariables().AddCommandLine(args).Build());
+var configFolder = Path.GetDirectoryName(Path.Combine(ZalvoTroServerOptions.FolderHere, options.ConfigPath))!;
 // Everything under an installation lives in its folder, not next to wherever
 // it happens to be started from.
 var logFolder = Path.Combine(ZalvoTroServerOptions.FolderHere, "logs");
+if (options.ManageCertificate)
+    ServerCertificate.Ensure(Path.Combine(ZalvoTroServerOptions.FolderHere, options.CertificatePath), options.CertificatePassword,
+        ServerCertificate.CurrentNames(options.CertificateNames), DateTimeOffset.Now);
 // --certificate overrides the configured file (integration tests need one per
 // instance).
 var certPath = args.SkipWhile(a => a != "--certificate").Skip(1).FirstOrDefault()
-    ?? (options.CertificatePath is null ? null : ResolvePath(options.CertificatePath, AppContext.BaseDirectory));
+    ?? (options.CertificatePath is null ? null : ResolvePath(options.CertificatePath, ZalvoTroServerOptions.FolderHere));
 // One PKI for every server (CA, server cert, ca chain); no cert chosen keeps
 // the own-certificate-per-instance behavior.
 var publicCertificate = certPath is null && options.PublicCert
@@ -28,11 +40,11 @@ var publicCertificate = certPath is null && options.PublicCert
     : null;
 // A full server cert's name is the public host; fallbacks and CA certs have no
 // DNS names, so those keep the address shown on Config's Server page.
-var publicHostName = !string.IsNullOrWhiteSpace(options.PublicEndpoint?.Uri)
-    ? Uri.TryCreate(options.PublicEndpoint.Uri, UriKind.Absolute, out var pu) ? pu.Host : null
+var publicHostName = !string.IsNullOrWhiteSpace(options.PublicHostName)
+    ? Uri.TryCreate(options.PublicHostName, UriKind.Absolute, out var pu) ? pu.Host : options.PublicHostName.Trim()
     : publicCertificate is null
         ? null
-        : publicCertificate.IsFullServerCertificate() ? PublicAddress.ConfiguredHostName(options.PublicHostAddress) : null;
+        : publicCertificate.IsFullServerCertificate() ? PublicAddress.ConfiguredHostName(options.PublicAddress) : null;
 
 ZalvoTro.Media.Media.Init();
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -70,20 +82,21 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     });
 });
 builder.Services.AddSingleton<ZalvoTro.Core.IConfigRepository>(_ =>
-    new JsonConfigRepository(Path.Combine(builder.Environment.ContentRootPath, options.ConfigPath)));
+    new JsonConfigRepository(Path.Combine(ZalvoTroServerOptions.FolderHere, options.ConfigPath)));
 // Presets live beside the configuration (so they never travel with it).
-builder.Services.AddSingleton<IPresetStore>(_ => new JsonPresetStore(
-    Path.Combine(Path.GetDirectoryName(Path.Combine(builder.Environment.ContentRootPath, options.ConfigPath))!, "presets")));
+builder.Services.AddSingleton<IPresetStore>(_ => new JsonPresetStore(Path.Combine(configFolder, "presets")));
 builder.Services.AddSingleton<EventLog>(_ => new EventLog(logFolder, 5000));
-builder.Services.AddSingleton(_ => new ApiTokenStore(Path.Combine(
-    Path.GetDirectoryName(Path.Combine(builder.Environment.ContentRootPath, options.ConfigPath))!, "api-tokens.json")));
+builder.Services.AddSingleton(_ => new ApiTokenStore(Path.Combine(configFolder, "api-tokens.json")));
 builder.Services.AddSingleton<MixerEngine>();
 builder.Services.AddSingleton<ZalvoTroSystem>();
+builder.Services.AddSingleton(options);
+builder.Services.AddSingleton(options.Media);
+builder.Services.AddSingleton(aboutInfo);
 
 // License checking (offline forever validly signed license; a license server,
 // if ZalvoTro:LicenseUrl is set, can say no while the server is running).
 builder.Services.AddSingleton(services => new LicenseRefresh(
-    new LicenseCheck(Path.Combine(builder.Environment.ContentRootPath, "license.json"),
+    new LicenseCheck(Path.Combine(ZalvoTroServerOptions.FolderHere, "license.json"),
         installation => LicenseCheck.FetchAsync(options.LicenseUrl, installation,
             LicenseStartup.FetchTimeout),
         // The license server's key. It is not a secret: keys verify, they
@@ -97,7 +110,13 @@ builder.Services.AddSingleton(services => new LicenseRefresh(
     () => LicenseStartup.This(options, aboutInfo),
     TimeSpan.FromMinutes(Math.Clamp(options.LicenseCheckMinutes, 1, 1440)),
     services.GetRequiredService<ZalvoTroSystem>(),
-    services.GetRequiredService<ILogger<LicenseRefresh>>()));
+    services.GetRequiredService<ILogger<LicenseRefresh>>(),
+    LicenseStartup.Run(options, ZalvoTroServerOptions.FolderHere, settingsPath, required: true, aboutInfo,
+        services.GetRequiredService<ILogger<LicenseRefresh>>())));
+builder.Services.AddSingleton(services => services.GetRequiredService<LicenseRefresh>().License!);
+if (!string.IsNullOrWhiteSpace(options.LicenseUrl))
+    builder.Services.AddHostedService(services => services.GetRequiredService<LicenseRefresh>());
+builder.Services.AddHostedService<OscControlService>();
 
 // System.Text.Json converts enums by number: names instead, and camelCase.
 builder.Services.ConfigureHttpJsonOptions(json =>
@@ -118,25 +137,39 @@ var app = builder.Build();
 // the updater never copies it).
 Readiness.WriteStartupReport(Path.Combine(logFolder, "startup"), systemReady: true);
 
-var caPublicPath = publicCertificate?.CaPublicPath();
+var caPublicPath = publicCertificate?.CaPublicPath()
+    ?? (certPath is null ? null : Path.Combine(Path.GetDirectoryName(certPath)!, ServerCertificate.CaPublicFileName));
 var about = aboutInfo.ToJson();
 var license = app.Services.GetRequiredService<LicenseRefresh>().License;
+if (license is null)
+    return 1;
 var system = app.Services.GetRequiredService<ZalvoTroSystem>();
-system.PublicEndpointOverride = options.PublicEndpoint;
+(system.MaxEndpoints, system.InternetLicensed, system.PlayersLicensed, system.LicenseGraceUntil)
+    = (license.Endpoints, license.Internet, license.Player, license.GraceUntil);
 var configThrottle = new FailedLoginThrottle();
 var mixer = app.Services.GetRequiredService<MixerEngine>();
-var wires = options.SoundCards ? new WireHost(mixer, logFolder) : null;
-var serverControl = new ServerControl(builder.Environment, () =>
+mixer.Start();
+var wires = options.Media.SoundCards
+    ? new WireHost(new AudioDeviceHub(OperatingSystem.IsWindows() ? new WasapiAudioBackend(app.Logger) : new SimulatedAudioBackend(), app.Logger),
+        system, app.Logger)
+    : null;
+if (wires is not null)
+    system.UseWires(wires, wires.Diagnostics);
+system.UseClips(new ClipStore(Path.Combine(configFolder, "clips")));
+using var stopSignal = StopSignal.Listen(AppContext.BaseDirectory, () =>
 {
     app.Logger.LogInformation("Stopping: the updater asked for it.");
     app.Lifetime.StopApplication();
-}, wires);
+});
+var publicAddress = new PublicAddress(options.PublicAddress);
+var firewall = $"TCP {options.HttpPort}, {options.HttpsPort}; UDP {options.Media.RtpPortStart}-{options.Media.RtpPortEnd}"
+    + (options.OscPort > 0 ? $", {options.OscPort}" : "");
+var serverControl = new ServerControl(options, settingsPath, args, ZalvoTroServerOptions.FolderHere, certPath!,
+    publicCertificate, publicAddress, app.Services.GetRequiredService<UpdateCheck>(), firewall, license);
 var startArgs = args;
-var acceptance = new AcceptanceTest();
-var apiTokens = new ApiTokenStore(Path.Combine(
-    Path.GetDirectoryName(Path.Combine(builder.Environment.ContentRootPath, options.ConfigPath))!, "api-tokens.json"));
+var acceptance = new AcceptanceTest(mixer, system, Path.Combine(logFolder, "acceptance"), aboutInfo.Version, app.Logger);
+var apiTokens = new ApiTokenStore(Path.Combine(configFolder, "api-tokens.json"));
 var tokenThrottle = new FailedLoginThrottle();
-var publicAddress = new PublicAddress(options.PublicHostAddress);
 
 app.Use(async (context, next) =>
 {
@@ -596,3 +629,6 @@ static string? ResolvePath(string relativePath, string contentRoot)
     return null;
 }
 app.Run();
+return 0;
+
+public partial class Program;

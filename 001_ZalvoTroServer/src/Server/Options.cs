@@ -25,6 +25,11 @@ public class ZalvoTroServerOptions
     public int LicenseCheckMinutes { get; set; } = 1440;
     public int OscPort { get; set; }
     public MediaOptions Media { get; set; } = new();
+    public bool PublicCert { get; set; }
+    public string PublicCertDirectory { get; set; } = "public-certificate";
+
+    /// <summary>The installation's data folder (InstallLayout), where its settings, configuration and logs live.</summary>
+    public static string FolderHere { get; } = ZalvoTro.Server.Install.InstallLayout.DataFolder(AppContext.BaseDirectory);
 
     public static ZalvoTroServerOptions From(IConfiguration configuration)
     {

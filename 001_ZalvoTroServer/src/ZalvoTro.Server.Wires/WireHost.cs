@@ -149,10 +149,10 @@ public sealed class WireHost : IWireHost, IDisposable
 
         if (list.All(t => t.State == TapState.Running)) return new(WireState.Running);
 
-        if (list.FirstOrDefault(t => t.State == TapState.Error) is { } bad)
+        if (list.FirstOrDefault(t => t.State == TapState.Failed) is { } bad)
             return new(WireState.Error, bad.Problem);
 
-        if (list.FirstOrDefault(t => t.State is TapState.NoDevice or TapState.NotShareable) is { } missing)
+        if (list.FirstOrDefault(t => t.State is TapState.DeviceMissing or TapState.ChannelMissing) is { } missing)
             return new(WireState.NoDevice, missing.Problem);
 
         return new(WireState.Starting);

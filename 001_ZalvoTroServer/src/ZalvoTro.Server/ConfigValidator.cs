@@ -331,7 +331,7 @@ public static partial class ConfigValidator
             {
                 if (key.Mode is not (KeyMode.Ducking or KeyMode.PriorityDucking))
                 {
-                    if (key.Mode == KeyMode.Clip)
+                    if (key.Mode == KeyMode.Play)
                     {
                         // A key plays exactly one recording of one player.
                         if (key.Target is not { Kind: TargetKind.Endpoint } self

@@ -14,9 +14,13 @@ public sealed class LicenseRefresh : BackgroundService
     private ZalvoTroSystem system;
     private ILogger<LicenseRefresh> logger;
 
+    /// <summary>The license taken at start; null when there is none.</summary>
+    public License? License { get; }
+
     public LicenseRefresh(LicenseCheck check, Func<Installation> installation, TimeSpan interval,
-        ZalvoTroSystem system, ILogger<LicenseRefresh> logger)
+        ZalvoTroSystem system, ILogger<LicenseRefresh> logger, License? license)
     {
+        License = license;
         this.check = check;
         this.installation = installation;
         this.interval = interval;

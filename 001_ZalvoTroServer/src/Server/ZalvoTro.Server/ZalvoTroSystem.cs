@@ -704,7 +704,7 @@ public sealed class ZalvoTroSystem
                 if (key.Target is not null) key.AdditionalTargets.RemoveAt(0);
             }
         }
-        endpoint.Keys.RemoveAll(k => k.Mode is not (KeyMode.Reply or KeyMode.KillAll) && k.Target is null);
+        endpoint.Keys.RemoveAll(k => k.Mode is not (KeyMode.Reply or KeyMode.Kill) && k.Target is null);
     }
 
     public int? MaxEndpoints { get; set; }
@@ -788,7 +788,7 @@ public sealed class ZalvoTroSystem
                     Levels.SpeechThresholdDb(_config.Settings, endpoint), Levels.AutoGain(_config.Settings, endpoint));
             _replyTargets.Clear();
             foreach (var (id, client) in _clients.Where(c =>
-                         _config.FindEndpoint(c.Key) is not ({ Kind: EndpointKind.Endpoint } or { Kind: EndpointKind.Feed }))
+                         _config.FindEndpoint(c.Key) is not ({ Kind: EndpointKind.Role } or { Kind: EndpointKind.Feed }))
                      .ToList())
             {
                 client.Push(rename is (var from, var to) && id == from
@@ -958,7 +958,7 @@ public sealed class ZalvoTroSystem
     {
         lock (_lock)
             return _config.Endpoints
-                .Where(e => e.Kind is EndpointKind.Endpoint)
+                .Where(e => e.Kind is EndpointKind.Role)
                 .OrderBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase)
                 .Select(e => new { e.Id, e.Name, Online = _clients.ContainsKey(e.Id), HasPin = e.PinHash is not null, e.Color })
                 .ToArray();
@@ -1345,7 +1345,7 @@ public sealed class ZalvoTroSystem
                 return;
             }
 
-            if (key.Mode == KeyMode.KillAll)
+            if (key.Mode == KeyMode.Kill)
             {
                 if (action == "down") KillAllTalkLocked(_config.FindEndpoint(endpointId)?.Name ?? endpointId);
                 return;
@@ -1566,7 +1566,7 @@ public sealed class ZalvoTroSystem
 
     private (int Online, int Total, bool Me)? KeyPresenceLocked(string endpointId, KeyConfig key)
     {
-        if (key.Target is null || key.Mode is KeyMode.Reply or KeyMode.KillAll or KeyMode.Play) return null;
+        if (key.Target is null || key.Mode is KeyMode.Reply or KeyMode.Kill or KeyMode.Play) return null;
         var recipients = new HashSet<string>();
         foreach (var target in key.AllTargets())
         {

@@ -129,7 +129,7 @@ public sealed class SignalingSession
 			var p = presence?.Invoke(k.Index);
 			return p is { } v
 				? new KeyStateDescriptor(k.Index, k.TalkActive, k.ListenActive, k.IncomingTally, k.TalkerName,
-					PresenceIndex: v.Index, PresenceCount: v.Count, PresencePending: v.Pending)
+					Online: v.Index, Targets: v.Count, IncludesSelf: v.Pending)
 				: new KeyStateDescriptor(k.Index, k.TalkActive, k.ListenActive, k.IncomingTally, k.TalkerName);
 		}).ToArray(),
 		state.ReplyTargetName, state.ReplyTally, state.ReplyTallyFrom, muted, onAir);
@@ -190,7 +190,7 @@ public sealed class SignalingSession
 			ReleaseMediaSession();
 			if (_registered && _endpointId is not null)
 				// Resist only when the connection was lost, not when the client or the server closed it.
-				_system.UnregisterClient(_endpointId, _push, resist: !_closedByClient && !_closeRequested);
+				_system.UnregisterClient(_endpointId, _push, connectionLost: !_closedByClient && !_closeRequested);
 			_logger.LogInformation("Signaling session ended for endpoint {EndpointId}.", _endpointId ?? "(unknown)");
 		}
 	}
