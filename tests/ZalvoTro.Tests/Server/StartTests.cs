@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 using ZalvoTro.Server.Install;
+using ZalvoTro.Server.Licensing;
 
 namespace ZalvoTro.Tests.Server;
 
@@ -23,6 +25,15 @@ public sealed class StartTests
         await using var server = new ServerFactory(("ClientId", "")) { License = null };
         // Program ended before serving: the server was never started.
         await Assert.ThrowsAsync<InvalidOperationException>(() => server.Client().GetAsync("/about"));
+    }
+
+    [Fact]
+    public async Task TheLicenceRefresh_PutsItsProblemInTheLiveState()
+    {
+        await using var server = new ServerFactory();
+        await server.Services.GetRequiredService<LicenseRefresh>().CheckAsync();
+        var state = JsonNode.Parse(await server.Client().GetStringAsync("/api/v0/state"))!;
+        Assert.Contains("no client ID", (string?)state["licenseProblem"]);
     }
 
     [Fact]
