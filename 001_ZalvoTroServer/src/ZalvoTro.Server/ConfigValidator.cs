@@ -354,7 +354,7 @@ public static partial class ConfigValidator
                         return $"Role '{endpoint.Id}': key {key.Index + 1} names a recording but does not play one.";
                     }
 
-                    if (key.Target is null)
+                    if (key.Target is null && key.Mode is not (KeyMode.Reply or KeyMode.Kill))
                     {
                         return $"Role '{endpoint.Id}': key {key.Index + 1} has no target.";
                     }
