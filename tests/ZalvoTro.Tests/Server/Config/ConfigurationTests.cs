@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text.Json.Nodes;
 
+using ZalvoTro.Tests.Server.Live;
+
 namespace ZalvoTro.Tests.Server.ConfigApi;
 
 [Collection("Server")]
@@ -103,12 +105,12 @@ public sealed class ConfigurationTests
         var client = server.Client();
         Assert.Equal(204, await client.Put("/api/v0/endpoints/b", """{"name":"B","kind":"Role"}"""));
         Assert.Equal(204, await client.Put("/api/v0/endpoints/a", """{"name":"A","kind":"Role","keys":[{"index":0,"mode":"Talk","target":{"kind":"Endpoint","id":"b"}}]}"""));
-        await using var panel = await Panel.Connect(server, "a");
+        await using var panel = (await Signal.Hello(server, "a")).Signal;
 
         // A key held down talks until it is let go, or killed.
         async Task Talk()
         {
-            await panel.Key(0, "down");
+            await panel.Send(new { type = "key", index = 0, action = "down" });
             await client.Until("/api/v0/state", state => Crosspoint(state, "a", "b"));
         }
 

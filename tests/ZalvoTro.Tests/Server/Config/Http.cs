@@ -1,7 +1,5 @@
-using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace ZalvoTro.Tests.Server.ConfigApi;
 
@@ -39,43 +37,5 @@ internal static class Http
         for (var i = 0; i < frames; i++) writer.Write((short)(8000 * Math.Sin(2 * Math.PI * 440 * i / rate)));
         writer.Flush();
         return stream.ToArray();
-    }
-}
-
-/// <summary>A role's panel on the signaling WebSocket: hello, then key presses.</summary>
-internal sealed class Panel : IAsyncDisposable
-{
-    private readonly WebSocket _socket;
-
-    private Panel(WebSocket socket) => _socket = socket;
-
-    public static async Task<Panel> Connect(WebApplicationFactory<Program> server, string role)
-    {
-        var socket = await server.Server.CreateWebSocketClient().ConnectAsync(new Uri("ws://localhost/signal"), CancellationToken.None);
-        var panel = new Panel(socket);
-        await panel.Send($$"""{"type":"hello","endpointId":"{{role}}"}""");
-        // The welcome, or whatever the server refuses the hello with; states may come first.
-        var buffer = new byte[65536];
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        while (true)
-        {
-            var received = await socket.ReceiveAsync(buffer, timeout.Token);
-            var message = Encoding.UTF8.GetString(buffer, 0, received.Count);
-            Assert.DoesNotContain("\"error\"", message);
-            if (message.Contains("\"welcome\"")) return panel;
-        }
-    }
-
-    public Task Key(int index, string action) => Send($$"""{"type":"key","index":{{index}},"action":"{{action}}"}""");
-
-    private Task Send(string json) =>
-        _socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
-
-    public async ValueTask DisposeAsync()
-    {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-        try { await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, timeout.Token); }
-        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or IOException) { }
-        _socket.Dispose();
     }
 }

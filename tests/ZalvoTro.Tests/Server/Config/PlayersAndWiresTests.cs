@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text.Json.Nodes;
 
+using ZalvoTro.Tests.Server.Live;
+
 namespace ZalvoTro.Tests.Server.ConfigApi;
 
 [Collection("Server")]
@@ -37,8 +39,8 @@ public sealed class PlayersAndWiresTests
 
         Assert.Equal(204, await client.Put("/api/v0/endpoints/desk",
             """{"name":"Desk","kind":"Role","keys":[{"index":0,"mode":"Play","target":{"kind":"Endpoint","id":"jingles"},"clip":"station-id"}]}"""));
-        await using var panel = await Panel.Connect(server, "desk");
-        await panel.Key(0, "down");
+        await using var panel = (await Signal.Hello(server, "desk")).Signal;
+        await panel.Send(new { type = "key", index = 0, action = "down" });
         var state = await client.Until("/api/v0/state", s => s["playing"]!["jingles"] is not null);
         Assert.Equal("station-id", (string?)state["playing"]!["jingles"]![0]!["clip"]);
     }
