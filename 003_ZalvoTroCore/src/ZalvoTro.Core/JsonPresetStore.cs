@@ -33,9 +33,9 @@ public sealed partial class JsonPresetStore : IPresetStore
     public void Save(string name, ZalvoTroConfig config) => JsonConfigRepository.Write(PathOf(name), config);
 
     /// <summary>The preset, or null when there is none of that name.</summary>
-    public ZalvoTroConfig Load(string name) => File.Exists(PathOf(name))
-        ? JsonSerializer.Deserialize<ZalvoTroConfig>(File.ReadAllText(PathOf(name)), JsonConfigRepository.Options)!
-        : null!;
+    public ZalvoTroConfig? Load(string name) => File.Exists(PathOf(name))
+        ? JsonSerializer.Deserialize<ZalvoTroConfig>(File.ReadAllText(PathOf(name)), JsonConfigRepository.Options)
+        : null;
 
     public bool Delete(string name)
     {
