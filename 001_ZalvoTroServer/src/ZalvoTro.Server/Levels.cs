@@ -9,7 +9,7 @@ namespace ZalvoTro.Server;
 /// </summary>
 public static class Levels
 {
-    public static float ToLinear(float db) => MathF.Pow(10f, db / 20f);
+    public static float ToLinear(float db) => NoiseGate.DbToLinear(db);
 
     /// <summary>A linear gain from off (0) to the top of the gain range.</summary>
     public static bool IsValidGain(float gain, SystemSettings settings) =>
