@@ -15,11 +15,13 @@ public static class ReleaseCues
         var open = after.Select(c => (c.SourceId, c.ListenerId)).ToHashSet();
         foreach (var talker in stoppedTalkers.Distinct())
         {
-            var toneName = config.FindEndpoint(talker)?.ReleaseTone;
-            if (toneName is null || !ReleaseToneNames.IsValid(toneName))
+            var endpoint = config.FindEndpoint(talker);
+            if (endpoint is null || !ReleaseToneNames.IsValid(endpoint.ReleaseTone))
             {
                 continue;
             }
+            // Null is the build's default tone.
+            var toneName = endpoint.ReleaseTone ?? ReleaseToneNames.ZalvoTro;
 
             foreach (var crosspoint in before.Where(c =>
                          c.SourceId == talker && !open.Contains((c.SourceId, c.ListenerId))))

@@ -51,7 +51,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void ReleaseCues_FollowTheClosedCrosspointsOfTalkersWithATone()
+    public void ReleaseCues_FollowTheClosedCrosspointsOfTalkers_WithTheirToneOrTheDefault()
     {
         var a = Ep("A");
         a.ReleaseTone = ReleaseToneNames.Beep;
@@ -59,7 +59,8 @@ public class PanelTests
         Crosspoint[] before = [new("A", "B", 0.5f), new("A", "C", 1f), new("D", "B", 1f)];
         Crosspoint[] after = [new("A", "C", 1f)];
 
-        Assert.Equal([new ReleaseCue("B", ReleaseToneNames.Beep, 0.5f)],
+        // D has no tone set: null is the build's default.
+        Assert.Equal([new ReleaseCue("B", ReleaseToneNames.Beep, 0.5f), new ReleaseCue("B", ReleaseToneNames.ZalvoTro, 1f)],
             ReleaseCues.Of(before, after, ["A", "D"], config));
     }
 }
