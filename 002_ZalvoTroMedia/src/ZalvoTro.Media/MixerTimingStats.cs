@@ -119,12 +119,12 @@ public sealed class MixerTimingStats
         _mixSumMs += mixMs;
         _buckets[BucketOf(latenessMs)]++;
 
-        if (audible && latenessMs > _maxLatenessMs) { _maxLatenessMs = latenessMs; _maxLatenessTick = tick; }
+        if (audible && !InWarmUp(tick) && latenessMs > _maxLatenessMs) { _maxLatenessMs = latenessMs; _maxLatenessTick = tick; }
         if (mixMs > _maxMixMs) _maxMixMs = mixMs;
 
         slot.Ticks++;
         slot.MixSumMs += mixMs;
-        if (audible && latenessMs > slot.MaxLatenessMs) slot.MaxLatenessMs = latenessMs;
+        if (audible && !InWarmUp(tick) && latenessMs > slot.MaxLatenessMs) slot.MaxLatenessMs = latenessMs;
         if (mixMs > slot.MaxMixMs) slot.MaxMixMs = mixMs;
 
         // During warm-up, or while there is no call to pace, nobody's audio is late, so lateness

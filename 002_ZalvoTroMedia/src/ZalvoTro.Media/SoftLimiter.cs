@@ -34,9 +34,9 @@ public sealed class SoftLimiter
         }
 
         // Snap straight down to the ceiling when the hot frame arrives; otherwise climb back a
-        // fixed fraction per frame, capped at unity. One branch, no unbounded history.
-        float target = peak * _gain > _threshold ? _threshold / peak : 1;
-        _gain = target < _gain ? target : Math.Min(1, _gain * _releasePerFrame);
+        // fixed fraction per frame, capped at unity and at the ceiling. One branch, no unbounded history.
+        float target = peak * _gain * _releasePerFrame > _threshold ? _threshold / peak : 1;
+        _gain = Math.Min(target, Math.Min(1, _gain * _releasePerFrame));
 
         for (int i = 0; i < frame.Length; i++)
         {

@@ -51,7 +51,7 @@ public static class ClipFile
         }
         if (reader.TotalTime > MaxLength)
         {
-            throw new ClipException($"The file is {reader.TotalTime:m\\:ss} long; a clip is at most {MaxLength.TotalMinutes:0} minutes.");
+            throw new ClipException($"The file is {(int)reader.TotalTime.TotalMinutes}:{reader.TotalTime:ss} long; a clip is at most {MaxLength.TotalMinutes:0} minutes.");
         }
         ISampleProvider samples = reader.ToSampleProvider();
         if (format.Channels == 2)

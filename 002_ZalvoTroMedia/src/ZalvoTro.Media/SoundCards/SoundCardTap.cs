@@ -287,10 +287,10 @@ public sealed class OutputTap : SoundCardTap
             for (int i = 0; i < read; i++)
             {
                 int at = (done + i) * channels + first;
-                interleaved[at] = scratch[i];
+                interleaved[at] += scratch[i];
                 if (stereo)
                 {
-                    interleaved[at + 1] = scratch[i];
+                    interleaved[at + 1] += scratch[i];
                 }
             }
             done += read;

@@ -105,10 +105,11 @@ public sealed class WasapiAudioBackend : IAudioDeviceBackend
         {
             throw new AudioDeviceException("the device is not there");
         }
-        string name = device.FriendlyName;
+        string name = deviceId;
         AudioClient? client = null;
         try
         {
+            name = device.FriendlyName;
             client = device.CreateAudioClient();
             WaveFormat source = client.MixFormat;
             var format = new WaveFormatExtensible(source.SampleRate, 32, source.Channels, 0);  // 32-bit float
@@ -208,6 +209,10 @@ public sealed class WasapiAudioBackend : IAudioDeviceBackend
             {
                 _owner._logger.LogWarning(ex, "Sound cards: '{Name}' stopped.", _name);
                 Failed?.Invoke(Explain(_name, ex));
+            }
+            catch (Exception)
+            {
+                // Stopping: the device may be going with it.
             }
             finally
             {

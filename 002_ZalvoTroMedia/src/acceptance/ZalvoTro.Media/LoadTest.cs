@@ -107,17 +107,22 @@ public sealed class LoadTest
                 // order afterwards, so the rate does not change what the
                 // mixer is given.
                 using var gate = new SemaphoreSlim(ConnectConcurrency);
-                var connected = await Task.WhenAll(Enumerable.Range(clients.Count + 1, endpoints - clients.Count)
+                var connecting = Enumerable.Range(clients.Count + 1, endpoints - clients.Count)
                     .Select(async n =>
                     {
                         await gate.WaitAsync(cancellation);
                         try { return await LoadClient.ConnectAsync($"~load-{n}", _options, _ports, _logger, ConnectTimeout, cancellation); }
                         finally { gate.Release(); }
-                    }));
-                foreach (var client in connected.OfType<LoadClient>())
+                    }).ToArray();
+                // A stop or a failed connection still hands the connected ones on, for the finally below.
+                try { await Task.WhenAll(connecting); }
+                finally
                 {
-                    clients.Add(client);
-                    _mixer.AddSession(client.Session);
+                    foreach (var client in connecting.Where(t => t.IsCompletedSuccessfully).Select(t => t.Result).OfType<LoadClient>())
+                    {
+                        clients.Add(client);
+                        _mixer.AddSession(client.Session);
+                    }
                 }
                 _mixer.SetTestRouting(AllToAll(clients));
                 Volatile.Write(ref snapshot, clients.ToArray());
@@ -171,7 +176,7 @@ public sealed class LoadTest
         var tick = new TickProbe((int)(Measure.TotalMilliseconds / AudioConstants.FrameDurationMs) + 100);
         _mixer.AttachProbe(tick);
 
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         var cpu = process.TotalProcessorTime;
         var clock = Stopwatch.StartNew();
         long received = clients.Sum(c => c.Received);

@@ -57,10 +57,10 @@ public sealed class LoadClient : IDisposable
             client._payloadType = pc.AudioStream.GetSendingFormat().ID;
             return client;
         }
-        catch (Exception ex) when (ex is TimeoutException or OperationCanceledException)
+        catch (Exception ex)
         {
             client.Dispose();
-            if (ex is OperationCanceledException) throw;
+            if (ex is not TimeoutException) throw;
             return null;
         }
     }
