@@ -618,13 +618,13 @@ static bool IsForeignOrigin(HttpContext context)
 
 static string? ResolvePath(string relativePath, string contentRoot)
 {
-    if (Path.IsPathRooted(relativePath)) return File.Exists(relativePath) ? relativePath : null;
+    if (Path.IsPathRooted(relativePath)) return Path.Exists(relativePath) ? relativePath : null;
     // The host may run from an updates\ sibling; the files live with the
     // original instance, further up.
     for (var dir = new DirectoryInfo(contentRoot); dir is not null; dir = dir.Parent)
     {
         var candidate = Path.Combine(dir.FullName, relativePath);
-        if (File.Exists(candidate)) return candidate;
+        if (Path.Exists(candidate)) return candidate;
     }
     return null;
 }

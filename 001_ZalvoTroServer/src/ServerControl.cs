@@ -162,11 +162,12 @@ public sealed class ServerControl
             {
                 string folder = Path.GetDirectoryName(_certificatePath)!;
                 // What this server was running on is kept aside before being
-                // replaced, so that it can be backed out of.
+                // replaced, so that it can be backed out of; a second import
+                // before the restart keeps that, not the first import.
                 string previous = Path.Combine(folder, "previous");
                 foreach (string file in new[] { ServerCertificate.CaFileName, ServerCertificate.CaPublicFileName })
                 {
-                    if (File.Exists(Path.Combine(folder, file)))
+                    if (!_caImported && File.Exists(Path.Combine(folder, file)))
                     {
                         Directory.CreateDirectory(previous);
                         File.Copy(Path.Combine(folder, file), Path.Combine(previous, file), overwrite: true);

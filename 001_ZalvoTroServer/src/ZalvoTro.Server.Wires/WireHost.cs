@@ -58,20 +58,25 @@ public sealed class WireHost : IWireHost, IDisposable
     {
         while (!_stopping)
         {
-            try
+            bool anyError = false;
+            lock (_running)
             {
-                Reconcile();
-            }
-            catch (Exception ex)
-            {
-                // A wire's state is whatever it last reported - telling the operator nothing is
-                // telling them green.
-                _logger.LogError(ex, "Wires: the sound cards could not be brought in line with the configuration.");
-            }
+                try
+                {
+                    Reconcile();
+                }
+                catch (Exception ex)
+                {
+                    // A wire's state is whatever it last reported - telling the operator nothing is
+                    // telling them green.
+                    _logger.LogError(ex, "Wires: the sound cards could not be brought in line with the configuration.");
+                    anyError = true;
+                }
 
-            // Retry soon while anything is erroring; otherwise sleep until woken - Apply() or a
-            // device change.
-            var anyError = _running.Values.Any(r => r.Status?.State != WireState.Running);
+                // Retry soon while anything is erroring, the pass itself included; otherwise sleep
+                // until woken - Apply() or a device change.
+                anyError |= _running.Values.Any(r => r.Status?.State != WireState.Running);
+            }
             _wake.WaitOne(anyError ? RetryEvery : Timeout.InfiniteTimeSpan);
         }
     }
@@ -197,12 +202,14 @@ public sealed class WireHost : IWireHost, IDisposable
         // Wait for the thread to actually stop, so a wire never reports anything after the server is gone.
         if (_thread.IsAlive) _thread.Join(2000);
 
-        foreach (var (id, running) in _running.ToList())
-        {
-            _running.Remove(id);
-            // The endpoint stops carrying before the hub is disposed.
-            _system.DetachMediaSession(running.Port);
-        }
+        // A pass still running past the wait ends first: the worker holds the wires while it runs.
+        lock (_running)
+            foreach (var (id, running) in _running.ToList())
+            {
+                _running.Remove(id);
+                // The endpoint stops carrying before the hub is disposed.
+                _system.DetachMediaSession(running.Port);
+            }
 
         _hub.Dispose();
         _wake.Dispose();

@@ -78,10 +78,24 @@ public sealed partial class AcceptanceTest
 			session.Dispose();
 			return (null, (ApiError)"The SDP offer could not be applied.");
 		}
+		WebRtcClientSession? replaced;
 		lock (_lock)
 		{
+			// A load test or another echo may have started while the offer was applied.
+			if (_load is not null)
+			{
+				session.Dispose();
+				return (null, ApiError.Conflict("A test is running."));
+			}
+			replaced = _echo;
+			_echoTimer?.Dispose();
 			_echo = session;
 			_echoTimer = new Timer(_ => StopEcho(), null, EchoLimit, TimeSpan.Zero - TimeSpan.FromMilliseconds(1));
+		}
+		if (replaced is not null)
+		{
+			_mixer.RemoveSession(replaced);
+			replaced.Dispose();
 		}
 		session.Closed += StopEcho;
 		_mixer.AddSession(session);

@@ -56,7 +56,7 @@ public sealed class OscMessage
 
     private static string? ReadString(byte[] packet, ref int at)
     {
-        var end = Array.IndexOf(packet, (byte)0, at);
+        var end = at < packet.Length ? Array.IndexOf(packet, (byte)0, at) : -1;
         if (end < 0) return null;
         var text = Encoding.UTF8.GetString(packet, at, end - at);
         at = (end + 4) & ~3;

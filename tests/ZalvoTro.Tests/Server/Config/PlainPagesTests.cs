@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
 using ZalvoTro.Media;
+using ZalvoTro.Server;
 using ZalvoTro.Server.Licensing;
 
 namespace ZalvoTro.Tests.Server.ConfigApi;
@@ -42,6 +43,20 @@ public sealed class PlainPagesTests
         var unknown = await client.GetAsync("/api/v0/no-such-thing");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         Assert.Equal("No such API path: /api/v0/no-such-thing", (string?)JsonNode.Parse(await unknown.Content.ReadAsStringAsync())!["error"]);
+    }
+
+    [Fact]
+    public async Task WithTheSharedPki_TheCaCertificate_ComesFromItsConfiguredFolder()
+    {
+        var pki = Directory.CreateTempSubdirectory("zalvotro-pki-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(pki, ServerCertificate.CaPublicFileName), "the shared CA");
+            await using var server = new ServerFactory(("ManageCertificate", "false"), ("CertificatePath", Path.Combine(pki, "none.pfx")),
+                ("PublicCert", "true"), ("PublicCertDirectory", pki));
+            Assert.Equal("the shared CA", await server.Client().GetStringAsync("/ca.crt"));
+        }
+        finally { Directory.Delete(pki, true); }
     }
 
     [Fact]

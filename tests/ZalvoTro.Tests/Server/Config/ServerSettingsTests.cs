@@ -64,6 +64,7 @@ public sealed class ServerSettingsTests : IDisposable
         {
             await using var server = new ServerFactory(("CertificatePath", Path.Combine(certificates, "zalvotro.pfx")));
             var client = server.Client();
+            var running = File.ReadAllBytes(Path.Combine(certificates, ServerCertificate.CaPublicFileName));
             using var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=Imported CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
@@ -77,6 +78,10 @@ public sealed class ServerSettingsTests : IDisposable
             Assert.Contains("certificate authority", (await Read(imported))["restartNeeded"]!.AsArray().Select(n => (string?)n));
             using var published = X509CertificateLoader.LoadCertificate(await client.GetByteArrayAsync("/ca.crt"));
             Assert.Equal(ca.Thumbprint, published.Thumbprint);
+
+            // Imported again before the restart: the backup is still the CA the server runs on.
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/v0/server/ca/import", Http.Json($$"""{"pfx":"{{pfx}}","password":"backup"}"""))).StatusCode);
+            Assert.Equal(running, File.ReadAllBytes(Path.Combine(certificates, "previous", ServerCertificate.CaPublicFileName)));
         }
         finally { Directory.Delete(certificates, true); }
     }

@@ -67,4 +67,11 @@ public sealed class OscControlTests
         Assert.Equal("Unknown key action 'jump' (listen or call).", OscControlService.Dispatch(unit.System, Osc("/zalvotro/endpoints/a/keys/0/jump")));
         Assert.False(unit.System.IsMuted("a"));
     }
+
+    [Fact]
+    public void APacketThatEndsInsideItsTypeTags_IsNotAMessage()
+    {
+        // The type tags ",s" with one terminating zero and no padding: the string argument is missing.
+        Assert.Null(OscMessage.Parse("/zalvotro/presets/load\0\0,s\0"u8.ToArray()));
+    }
 }
