@@ -118,18 +118,19 @@ public sealed class MixerTimingStats
         _latenessSumMs += latenessMs;
         _mixSumMs += mixMs;
         _buckets[BucketOf(latenessMs)]++;
+        // During warm-up, or while there is no call to pace, nobody's audio is late, so lateness
+        // and hiccups are not counted.
+        bool counted = audible && !InWarmUp(tick);
 
-        if (audible && !InWarmUp(tick) && latenessMs > _maxLatenessMs) { _maxLatenessMs = latenessMs; _maxLatenessTick = tick; }
+        if (counted && latenessMs > _maxLatenessMs) { _maxLatenessMs = latenessMs; _maxLatenessTick = tick; }
         if (mixMs > _maxMixMs) _maxMixMs = mixMs;
 
         slot.Ticks++;
         slot.MixSumMs += mixMs;
-        if (audible && !InWarmUp(tick) && latenessMs > slot.MaxLatenessMs) slot.MaxLatenessMs = latenessMs;
+        if (counted && latenessMs > slot.MaxLatenessMs) slot.MaxLatenessMs = latenessMs;
         if (mixMs > slot.MaxMixMs) slot.MaxMixMs = mixMs;
 
-        // During warm-up, or while there is no call to pace, nobody's audio is late, so lateness
-        // and hiccups are not counted.
-        if (InWarmUp(tick) || !audible) return;
+        if (!counted) return;
         if (latenessMs > LateThresholdMs) { _lateTicks++; slot.LateTicks++; }
         if (latenessMs > HiccupThresholdMs)
         {

@@ -78,24 +78,18 @@ public sealed partial class AcceptanceTest
 			session.Dispose();
 			return (null, (ApiError)"The SDP offer could not be applied.");
 		}
-		WebRtcClientSession? replaced;
 		lock (_lock)
 		{
-			// A load test or another echo may have started while the offer was applied.
+			// A load test or another echo may have started while the offer was applied:
+			// the test refuses this echo, an echo is replaced (the lock is re-entered).
 			if (_load is not null)
 			{
 				session.Dispose();
 				return (null, ApiError.Conflict("A test is running."));
 			}
-			replaced = _echo;
-			_echoTimer?.Dispose();
+			StopEcho();
 			_echo = session;
 			_echoTimer = new Timer(_ => StopEcho(), null, EchoLimit, TimeSpan.Zero - TimeSpan.FromMilliseconds(1));
-		}
-		if (replaced is not null)
-		{
-			_mixer.RemoveSession(replaced);
-			replaced.Dispose();
 		}
 		session.Closed += StopEcho;
 		_mixer.AddSession(session);
