@@ -18,15 +18,15 @@ public static class PanelCopy
         foreach (var k in source.Keys.OrderBy(k => k.Index))
         {
             var targets = k.AllTargets()
-                .Select(t => t is { Kind: TargetKind.Endpoint, Id: var wire } && wire == toId
+                .Select(t => t is { Kind: TargetKind.Endpoint, Id: var id } && id == toId
                     ? t with { Id = fromId }
                     : t)
                 .ToList();
-            var aspect = k.AllTargets().Any(t => t is { Kind: TargetKind.Endpoint, Id: var id } && id == toId);
+            var targetsDestination = k.AllTargets().Any(t => t is { Kind: TargetKind.Endpoint, Id: var id } && id == toId);
             keys.Add(new KeyConfig
             {
                 Index = k.Index,
-                Label = aspect && (k.Label == toName || k.Label == toId) ? "" : k.Label,
+                Label = targetsDestination && (k.Label == toName || k.Label == toId) ? "" : k.Label,
                 Mode = k.Mode,
                 Target = targets.FirstOrDefault(),
                 AdditionalTargets = targets.Skip(1).ToList(),
