@@ -2,5 +2,5 @@ namespace ZalvoTro.Core;
 
 public record RoutingState(
     IReadOnlyList<Crosspoint> Crosspoints,
-    IReadOnlyDictionary<  string, EndpointRuntimeState> Endpoints,    
+    IReadOnlyDictionary<string, EndpointRuntimeState> Endpoints,
     IReadOnlyList<(string CallerId, string CalleeId)> DirectTalks);
