@@ -33,7 +33,7 @@ public sealed class InputProcessor
 
     public InputProcessor()
     {
-        double w = 2 * Math.PI * HighPassHz / 48_000, alpha = Math.Sin(w) / (2 * Math.Sqrt(0.5)), a0 = 1 + alpha;
+        double w = 2 * Math.PI * HighPassHz / AudioConstants.SampleRate, alpha = Math.Sin(w) / (2 * Math.Sqrt(0.5)), a0 = 1 + alpha;
         _b0 = (float)((1 + Math.Cos(w)) / 2 / a0);
         _b1 = -2 * _b0;
         _b2 = _b0;

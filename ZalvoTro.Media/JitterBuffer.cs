@@ -71,7 +71,7 @@ public sealed class JitterBuffer
 
     /// <summary>The depth aimed for: three times the jitter plus a frame, within target and maximum depth.</summary>
     public int CurrentTarget => _adaptive
-        ? Math.Min(_maxDepth, Math.Max(_targetDepth, (int)Math.Ceiling(3 * Stats.JitterMs / 20) + 1))
+        ? Math.Min(_maxDepth, Math.Max(_targetDepth, (int)Math.Ceiling(3 * Stats.JitterMs / AudioConstants.FrameDurationMs) + 1))
         : _targetDepth;
 
     public void Push(OpusPacket packet)

@@ -51,7 +51,7 @@ public sealed class MixerEngine : IDisposable
         public SoftLimiter Limiter { get; } = new(0.95f, 1.02f);
         /// <summary>Scratch accumulator. Touched only from the timer callback; one per listener,
         /// never shared, so the callback stays allocation-free — including under Parallel.For.</summary>
-        public float[] MixBuffer { get; } = new float[960];
+        public float[] MixBuffer { get; } = new float[Mixer.FrameSamples];
         /// <summary>Per-listener ramp state. Touched only from the timer callback.</summary>
         public DuckingEnvelope PriorityDuck { get; } = new(15, 25);
         public DuckingEnvelope FeedDuck { get; } = new(15, 25);
@@ -69,7 +69,7 @@ public sealed class MixerEngine : IDisposable
     public MixerEngine(ILogger<MixerEngine> logger)
     {
         _logger = logger;
-        _clock = new MixerClock(TimeSpan.FromMilliseconds(20), OnTick, logger);
+        _clock = new MixerClock(TimeSpan.FromMilliseconds(AudioConstants.FrameDurationMs), OnTick, logger);
     }
 
     /// <summary>
@@ -495,7 +495,7 @@ public sealed class MixerHiccupReporter
         var when = span >= TimeSpan.FromSeconds(2) ? $" in the last {Math.Round(span.TotalSeconds)} s" : "";
         var late = hiccups == 0 ? ""
             : hiccups == 1 ? $"a mix went out {worstMs:F0} ms late"
-            : $"{hiccups} mixes went out more than {20d:F0} ms late (worst {worstMs:F0} ms)";
+            : $"{hiccups} mixes went out more than {MixerTimingStats.HiccupThresholdMs:F0} ms late (worst {worstMs:F0} ms)";
         if (catchUps == 0)
             return $"Audio engine hiccup{when}: {late}; listeners may have heard a click.";
 

@@ -14,7 +14,7 @@ public static class OpusImplementation
 
     private static bool Probe()
     {
-        using var encoder = OpusCodecFactory.CreateEncoder(48_000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        using var encoder = OpusCodecFactory.CreateEncoder(AudioConstants.SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
         return encoder.GetVersionString().StartsWith("libopus", StringComparison.Ordinal);
     }
 }

@@ -69,7 +69,7 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
     private readonly IOpusEncoder _encoder;
     private readonly short[] _decodePcm = new short[Mixer.FrameSamples];
     private readonly short[] _encodePcm = new short[Mixer.FrameSamples];
-    private readonly byte[] _encodeBuffer = new byte[1275];
+    private readonly byte[] _encodeBuffer = new byte[AudioConstants.MaxOpusPacketSize];
     private readonly ConcurrentQueue<OpusPacket> _ingress = new();
 
     /// <summary>The Opus payload type negotiated for sending, set on each connect; -1 until then.</summary>
@@ -90,8 +90,8 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
         _publicAddress = publicAddress;
         _uploadBitrate = options.UploadBitrate;
         _jitter = new JitterBuffer(options.JitterTargetDepth, options.JitterMaxDepth, 10, options.JitterAdaptive);
-        _decoder = OpusCodecFactory.CreateDecoder(48_000, 1);
-        _encoder = OpusCodecFactory.CreateEncoder(48_000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        _decoder = OpusCodecFactory.CreateDecoder(AudioConstants.SampleRate, 1);
+        _encoder = OpusCodecFactory.CreateEncoder(AudioConstants.SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
         _encoder.Bitrate = options.OpusBitrate;
         _encoder.Complexity = options.OpusComplexity;
         _encoder.UseInbandFEC = true;
