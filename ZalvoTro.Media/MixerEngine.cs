@@ -405,7 +405,7 @@ public sealed class MixerEngine : IDisposable
         float diffStart = (rampEnd - rampStart) / mix.Length, diffGain = rampStart;
         for (int i = 0; i < mix.Length; i++)
         {
-            mix[i] += (float)(frame[i] * gain * diffGain);
+            mix[i] += frame[i] * gain * diffGain;
             diffGain += diffStart;
         }
     }
