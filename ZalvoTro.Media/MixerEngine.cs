@@ -377,12 +377,12 @@ public sealed class MixerEngine : IDisposable
         // follow the feed duck.
         for (int i = 0; i < routes.Length; i++)
         {
-            if (sources[i] is { } entry)
+            if (sources[i] is { } source)
             {
                 var r = routes[i];
                 float pFrom = r.Priority ? 1f : priorityFrom, pTo = r.Priority ? 1f : priorityTo;
                 if (r.Ducked) { pFrom *= feedFrom; pTo *= feedTo; }
-                MixInto(mix, entry.Frame, r.Gain, pFrom, pTo);
+                MixInto(mix, source.Frame, r.Gain, pFrom, pTo);
             }
         }
         // After the listener's routes.
@@ -402,11 +402,11 @@ public sealed class MixerEngine : IDisposable
             return;
         }
         // Linear ramp over the tick.
-        float diffStart = (rampEnd - rampStart) / mix.Length, diffGain = rampStart;
+        float step = (rampEnd - rampStart) / mix.Length, ramp = rampStart;
         for (int i = 0; i < mix.Length; i++)
         {
-            mix[i] += frame[i] * gain * diffGain;
-            diffGain += diffStart;
+            mix[i] += frame[i] * gain * ramp;
+            ramp += step;
         }
     }
 
