@@ -184,10 +184,10 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
             if (i >= 0)
             {
                 // Keep the existing ';'-separated parameters, replacing any earlier maxaveragebitrate.
-                var params_ = lines[i][fmtpPrefix.Length..].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                var parameters = lines[i][fmtpPrefix.Length..].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                                  .Where(p => !p.StartsWith("maxaveragebitrate=", StringComparison.OrdinalIgnoreCase))
                                  .Append($"maxaveragebitrate={bitrate}");
-                lines[i] = fmtpPrefix + string.Join(';', params_);
+                lines[i] = fmtpPrefix + string.Join(';', parameters);
             }
             else
             {
@@ -217,13 +217,13 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
 
             last = i;
             var parts = lines[i]["a=candidate:".Length..].Split(' ');
-            if (parts.Length >= 8 && uint.TryParse(parts[1], out var p) && parts[2].Equals("udp", StringComparison.OrdinalIgnoreCase) &&
-                parts[7] == "host" && IPAddress.TryParse(parts[4], out var h) && h.AddressFamily == AddressFamily.InterNetwork &&
-                !h.Equals(publicAddress) && seen.Add($"{parts[1]}/{parts[5]}"))
+            if (parts.Length >= 8 && uint.TryParse(parts[1], out var priority) && parts[2].Equals("udp", StringComparison.OrdinalIgnoreCase) &&
+                parts[7] == "host" && IPAddress.TryParse(parts[4], out var host) && host.AddressFamily == AddressFamily.InterNetwork &&
+                !host.Equals(publicAddress) && seen.Add($"{parts[1]}/{parts[5]}"))
             {
                 // srflx, not prflx: Firefox ignores peer-reflexive candidates
                 // that arrive in an SDP, leaving only the LAN candidate.
-                added.Add($"a=candidate:p{parts[0]} {parts[1]} udp {PublicCandidatePriority + 1 - p} {publicAddress} {parts[5]} typ srflx raddr {parts[4]} rport {parts[5]}");
+                added.Add($"a=candidate:p{parts[0]} {parts[1]} udp {PublicCandidatePriority + 1 - priority} {publicAddress} {parts[5]} typ srflx raddr {parts[4]} rport {parts[5]}");
             }
         }
 
@@ -288,7 +288,7 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
             return;
         }
 
-        int fe;
+        int decoded;
         try
         {
             lock (_codecLock)
@@ -301,7 +301,7 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
                     return;
                 }
 
-                fe = pull.Kind switch
+                decoded = pull.Kind switch
                 {
                     JitterPullKind.Frame        => _decoder.Decode(pull.Payload, _decodePcm, Mixer.FrameSamples, false),
                     JitterPullKind.FecRecovered => _decoder.Decode(pull.Payload, _decodePcm, Mixer.FrameSamples, true),
@@ -318,14 +318,14 @@ public sealed class WebRtcClientSession : IAudioPort, IDisposable
 
             return;
         }
-        for (int i = 0; i < fe; i++)
+        for (int i = 0; i < decoded; i++)
         {
             InputFrame[i] = _decodePcm[i] * (1f / 32768f); // 16-bit PCM to ±1 float.
         }
         // Zero whatever a short decode left unfilled, so the frame never carries stale samples.
-        if (fe < Mixer.FrameSamples)
+        if (decoded < Mixer.FrameSamples)
         {
-            Array.Clear(InputFrame, fe, Mixer.FrameSamples - fe);
+            Array.Clear(InputFrame, decoded, Mixer.FrameSamples - decoded);
         }
 
         Audible = _input.Process(InputFrame); // HPF + gain + gate + meter, one shared contract, see InputProcessor.
