@@ -13,5 +13,5 @@ public static class Media
 /// <summary>The mixer's frame: 20 ms of mono audio at 48 kHz.</summary>
 public static class Mixer
 {
-    public const int FrameSamples = 960;
+    public const int FrameSamples = AudioConstants.SamplesPerFrame;
 }
