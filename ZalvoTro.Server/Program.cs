@@ -453,7 +453,7 @@ api.MapPost("/api-control/tokens", (TokenRequest request) =>
 {
     var name = request.Name?.Trim() ?? "";
     if (name.Length is 0 or > 64)
-        return ToResult((ApiError)"Give the token a name (at most 64 characters).");
+        return ToResult("Give the token a name (at most 64 characters).");
     var (token, plain) = apiTokens.Create(name, DateTimeOffset.Now);
     system.Events.Record("config", $"API token '{token.Name}' created");
     return Results.Json(new { id = token.Id, name = token.Name, created = token.Created, token = plain }, statusCode: 201);

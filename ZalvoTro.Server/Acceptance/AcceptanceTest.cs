@@ -56,7 +56,7 @@ public sealed partial class AcceptanceTest
 	/// </summary>
 	public async Task<(string? Sdp, ApiError? Error)> StartEchoAsync(string offer)
 	{
-		if (string.IsNullOrWhiteSpace(offer)) return (null, (ApiError)"The offer carries no SDP.");
+		if (string.IsNullOrWhiteSpace(offer)) return (null, "The offer carries no SDP.");
 		lock (_lock)
 			if (_load is not null) return (null, ApiError.Conflict("A test is running."));
 		StopEcho();
@@ -76,7 +76,7 @@ public sealed partial class AcceptanceTest
 		if (answer is null)
 		{
 			session.Dispose();
-			return (null, (ApiError)"The SDP offer could not be applied.");
+			return (null, "The SDP offer could not be applied.");
 		}
 		lock (_lock)
 		{

@@ -65,7 +65,7 @@ public static class InstallStep
             {
                 if (ServerSettings.IsUsablePassword(answers.ServerPassword))
                 {
-                    values.Add(new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>("ZalvoTro:ServerPassword", (System.Text.Json.Nodes.JsonNode)answers.ServerPassword));
+                    values.Add(new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>("ZalvoTro:ServerPassword", answers.ServerPassword));
                 }
                 else
                 {
@@ -75,7 +75,7 @@ public static class InstallStep
 
             if (answers.LicenseUrl.Length > 0)
             {
-                values.Add(new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>("ZalvoTro:LicenseUrl", (System.Text.Json.Nodes.JsonNode)answers.LicenseUrl));
+                values.Add(new KeyValuePair<string, System.Text.Json.Nodes.JsonNode?>("ZalvoTro:LicenseUrl", answers.LicenseUrl));
             }
 
             AppSettingsFile.Update(settingsPath, values);
