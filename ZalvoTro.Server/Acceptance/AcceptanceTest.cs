@@ -89,7 +89,7 @@ public sealed partial class AcceptanceTest
 			}
 			StopEcho();
 			_echo = session;
-			_echoTimer = new Timer(_ => StopEcho(), null, EchoLimit, TimeSpan.Zero - TimeSpan.FromMilliseconds(1));
+			_echoTimer = new Timer(_ => StopEcho(), null, EchoLimit, Timeout.InfiniteTimeSpan);
 		}
 		session.Closed += StopEcho;
 		_mixer.AddSession(session);

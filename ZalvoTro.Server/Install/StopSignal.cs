@@ -20,7 +20,7 @@ public static class StopSignal
         }
 
         var handle = new EventWaitHandle(false, EventResetMode.AutoReset, Name(folder));
-        var registration = ThreadPool.RegisterWaitForSingleObject(handle, (_, _) => stop(), null, -1, true);
+        var registration = ThreadPool.RegisterWaitForSingleObject(handle, (_, _) => stop(), null, Timeout.Infinite, true);
         return new Listener(handle, registration);
     }
 
