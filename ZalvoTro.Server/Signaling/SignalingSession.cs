@@ -123,13 +123,13 @@ public sealed class SignalingSession
 	/// display (the same one the outputs show, ACPP-115); it yields null for keys without one.
 	/// </summary>
 	public static StateMessage BuildState(EndpointRuntimeState state, bool muted,
-		Func<int, (int Index, int Count, bool Pending)?>? presence = null, bool onAir = false) => new(
+		Func<int, (int Online, int Total, bool Me)?>? presence = null, bool onAir = false) => new(
 		state.Keys.Select(k =>
 		{
 			var p = presence?.Invoke(k.Index);
 			return p is { } v
 				? new KeyStateDescriptor(k.Index, k.TalkActive, k.ListenActive, k.IncomingTally, k.TalkerName,
-					Online: v.Index, Targets: v.Count, IncludesSelf: v.Pending)
+					Online: v.Online, Targets: v.Total, IncludesSelf: v.Me)
 				: new KeyStateDescriptor(k.Index, k.TalkActive, k.ListenActive, k.IncomingTally, k.TalkerName);
 		}).ToArray(),
 		state.ReplyTargetName, state.ReplyTally, state.ReplyTallyFrom, muted, onAir);
