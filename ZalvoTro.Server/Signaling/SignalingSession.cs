@@ -329,7 +329,7 @@ public sealed class SignalingSession
 				break;
 			case RegisterResult.PinLocked:
 				// The remaining wait, at least 1 second.
-				var remaining = Math.Max(1, _system.PinAttempts(hello.EndpointId, _clientAddress, _internetAddress).Item2);
+				var remaining = Math.Max(1, _system.PinAttempts(hello.EndpointId, _clientAddress, _internetAddress).LockedSeconds);
 				await SendAsync(new ErrorMessage("pin-locked",
 					$"Too many wrong PINs from this device; try again in {remaining} seconds.", 0, remaining), cancellation);
 				break;
