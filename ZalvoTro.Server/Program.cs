@@ -166,7 +166,6 @@ var firewall = $"TCP {options.HttpPort}, {options.HttpsPort}; UDP {options.Media
     + (options.OscPort > 0 ? $", {options.OscPort}" : "");
 var serverControl = new ServerControl(options, settingsPath, args, ZalvoTroServerOptions.FolderHere, certPath!,
     publicCertificate, publicAddress, app.Services.GetRequiredService<UpdateCheck>(), firewall, license);
-var startArgs = args;
 var acceptance = new AcceptanceTest(mixer, system, Path.Combine(logFolder, "acceptance"), aboutInfo.Version, app.Logger);
 var apiTokens = new ApiTokenStore(Path.Combine(configFolder, "api-tokens.json"));
 var tokenThrottle = new FailedLoginThrottle();
@@ -381,7 +380,7 @@ api.MapPost("/server/ca/import", (CaImportRequest request) =>
 api.MapPost("/server/restart", () =>
 {
     // Answered first, then the process leaves.
-    Task.Delay(300).ContinueWith(_ => ServerRestart.Start(startArgs, app.Lifetime));
+    Task.Delay(300).ContinueWith(_ => ServerRestart.Start(args, app.Lifetime));
     return Results.Accepted();
 });
 

@@ -40,8 +40,7 @@ public static class ServerRestart
     /// </summary>
     public static string[] NextArguments(string[] originalArgs, int processId)
     {
-        string[] arguments = WithoutMarker(originalArgs);
-        return [.. arguments, WaitArgument, processId.ToString()];
+        return [.. WithoutMarker(originalArgs), WaitArgument, processId.ToString()];
     }
 
     /// <summary>The same arguments with no restart marker.</summary>
