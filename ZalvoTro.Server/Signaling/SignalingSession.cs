@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace ZalvoTro.Server.Signaling;
 
 /// <summary>
-/// One client's signaling connection over WebSocket (ACPP-44).
+/// One client's signaling connection over WebSocket.
 /// <para>
 /// Sequence: the client connects with <c>hello</c> naming its endpoint; the server registers it with the
 /// engine and sends <c>welcome</c>; the client builds its RTP peer connection and sends an SDP <c>offer</c>;
@@ -38,7 +38,7 @@ public sealed class SignalingSession
 
 	/// <summary>
 	/// Messages from the server that must not be lost — everything but level meters. Bounded: when the queue
-	/// fills the client is dropped; it reconnects and syncs from a fresh snapshot (ACPP-140).
+	/// fills the client is dropped; it reconnects and syncs from a fresh snapshot.
 	/// </summary>
 	private readonly Channel<SignalingMessage> _pushQueue = Channel.CreateBounded<SignalingMessage>(
 		new BoundedChannelOptions(256) { FullMode = BoundedChannelFullMode.Wait });
@@ -48,14 +48,14 @@ public sealed class SignalingSession
 	private readonly Channel<SignalingMessage> _levelsQueue = Channel.CreateBounded<SignalingMessage>(
 		new BoundedChannelOptions(1) { FullMode = BoundedChannelFullMode.DropOldest });
 	private const int MaxMessageBytes = 65536; // messages are a few hundred bytes
-	/// <summary>How long the close handshake may take before the connection is torn down regardless (ACPP-52).</summary>
+	/// <summary>How long the close handshake may take before the connection is torn down regardless.</summary>
 	private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(2);
 	private string? _endpointId;
 	private bool _registered;
 	private WebRtcClientSession? _mediaSession;
 	private CancellationTokenSource? _sessionCts;
 	private volatile bool _closedByClient;
-	/// <summary>The server asked this role to yield (ACPP-98); the close is acknowledged but not a drop.</summary>
+	/// <summary>The server asked this role to yield; the close is acknowledged but not a drop.</summary>
 	private volatile bool _closeRequested;
 	private readonly Action<SignalingMessage> _push;
 	private readonly string? _internetAddress;
@@ -76,7 +76,7 @@ public sealed class SignalingSession
 
 	/// <summary>
 	/// Level meters keep only the newest; everything else waits its turn, and a client that cannot keep up
-	/// with that is dropped (ACPP-140).
+	/// with that is dropped.
 	/// </summary>
 	private void Push(SignalingMessage message)
 	{
@@ -120,7 +120,7 @@ public sealed class SignalingSession
 
 	/// <summary>
 	/// Pure mapping engine state → wire state snapshot. <paramref name="presence"/> supplies each key's presence
-	/// display (the same one the outputs show, ACPP-115); it yields null for keys without one.
+	/// display (the same one the outputs show); it yields null for keys without one.
 	/// </summary>
 	public static StateMessage BuildState(EndpointRuntimeState state, bool muted,
 		Func<int, (int Online, int Total, bool Me)?>? presence = null, bool onAir = false) => new(
@@ -142,7 +142,7 @@ public sealed class SignalingSession
 		var pushPump = PumpPushesAsync(sessionCts.Token);
 		var buffer = new byte[16 * 1024];
 		// Reused across messages: a fresh MemoryStream is an allocation per message in a per-connection
-		// hot path (ACPP-140).
+		// hot path.
 		var messageBytes = new MemoryStream();
 		try
 		{
@@ -209,7 +209,7 @@ public sealed class SignalingSession
 			return;
 		}
 
-		// Protocol errors are messages the client must hear, not reasons to drop it (ACPP-61).
+		// Protocol errors are messages the client must hear, not reasons to drop it.
 		try
 		{
 			await DispatchAsync(message, cancellation);
@@ -299,7 +299,7 @@ public sealed class SignalingSession
 				await SendAsync(new ErrorMessage("pin-required", "This role is protected by a PIN."), cancellation);
 				break;
 			case RegisterResult.PinInvalid:
-				// The client shows this as is — attempts left, or the lockout wait (ACPP-137).
+				// The client shows this as is — attempts left, or the lockout wait.
 				var (left, lockout) = _system.PinAttempts(hello.EndpointId, _clientAddress, _internetAddress);
 				await SendAsync(lockout > 0
 					? new ErrorMessage("pin-invalid", $"Wrong PIN. Too many wrong PINs from this device; try again in {lockout} seconds.", 0, lockout)
@@ -415,7 +415,7 @@ public sealed class SignalingSession
 					await SendAsync(message, cancellation);
 				if (important.Completion.IsCompleted)
 					break;
-				// A pending wait is kept between rounds and only replaced once it has completed (ACPP-140).
+				// A pending wait is kept between rounds and only replaced once it has completed.
 				if (importantReady is null)
 					importantReady = important.WaitToReadAsync(cancellation).AsTask();
 				levelsReady ??= _levelsQueue.Reader.WaitToReadAsync(cancellation).AsTask();
@@ -437,7 +437,7 @@ public sealed class SignalingSession
 		}
 	}
 
-	/// <summary>Sends our close frame while the socket is open or the peer's close has been received; serialized with sends (ACPP-52).</summary>
+	/// <summary>Sends our close frame while the socket is open or the peer's close has been received; serialized with sends.</summary>
 	private async Task CloseOutputAsync(string? reason, CancellationToken cancellation, WebSocketCloseStatus status = WebSocketCloseStatus.NormalClosure)
 	{
 		await _sendLock.WaitAsync(cancellation);
