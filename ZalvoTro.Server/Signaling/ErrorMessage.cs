@@ -1,6 +1,6 @@
 namespace ZalvoTro.Server.Signaling;
 
-/// <summary>错误消息。</summary>
+/// <summary>An error message to the client.</summary>
 public record ErrorMessage(
     string Code,
     string Message,

@@ -189,7 +189,7 @@ public sealed class SignalingSession
 			await pushPump.ConfigureAwait(false);
 			ReleaseMediaSession();
 			if (_registered && _endpointId is not null)
-				// Resist only when the connection was lost, not when the client or the server closed it.
+				// Hold the role for the reconnect grace only when the connection was lost, not when the client or the server closed it.
 				_system.UnregisterClient(_endpointId, _push, connectionLost: !_closedByClient && !_closeRequested);
 			_logger.LogInformation("Signaling session ended for endpoint {EndpointId}.", _endpointId ?? "(unknown)");
 		}
