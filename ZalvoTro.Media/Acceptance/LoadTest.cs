@@ -154,7 +154,7 @@ public sealed class LoadTest
             _mixer.SetTickSignal(null);
             _mixer.SetTestRouting(RoutingTable.Empty);
             _mixer.DetachProbe();
-            _mixer.RemoveSessions(clients.Select(c => (IAudioPort)c.Session).ToList());
+            _mixer.RemoveSessions(clients.Select(c => c.Session).ToList());
             foreach (var client in clients)
                 client.Dispose();
         }

@@ -18,7 +18,7 @@ public sealed class DriftResampler
     public void SetRates(double inputRate, double outputRate)
     {
         // Input frames consumed per output frame.
-        _nominalStep = (double)inputRate / outputRate;
+        _nominalStep = inputRate / outputRate;
     }
 
     /// <summary>Most output frames a burst of this many frames can produce at the slowest rate.</summary>
