@@ -70,7 +70,7 @@ public sealed class LoadClient : IDisposable
     {
         if (_payloadType < 0) return;
         _pc.SendRtpRaw(SDPMediaTypesEnum.audio, payload, _timestamp, 0, _payloadType);
-        _timestamp += 960;
+        _timestamp += AudioConstants.SamplesPerFrame;
     }
 
     public void Dispose()

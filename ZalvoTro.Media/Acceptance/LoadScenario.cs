@@ -36,7 +36,7 @@ public sealed record LoadStep
         if (step.Hiccups > 0 || step.SkippedFrames > 0)
             return step.SkippedFrames > 0
                 ? FormattableString.Invariant($"Audio skipped ({Count(step.SkippedFrames, "frame")})")
-                : FormattableString.Invariant($"{Count(step.Hiccups, "hiccup")} (mixes over {20d:0} ms late)");
+                : FormattableString.Invariant($"{Count(step.Hiccups, "hiccup")} (mixes over {AudioConstants.FrameDurationMs:0} ms late)");
         var lateFraction = step.Ticks == 0 ? 0d : 100d * step.LateTicks / step.Ticks;
         if (lateFraction > MaxLatePercent)
             return FormattableString.Invariant($"{lateFraction:0.#}% of the mixes late (limit {MaxLatePercent:0}%)");

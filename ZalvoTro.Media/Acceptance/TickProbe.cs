@@ -43,7 +43,7 @@ public sealed class TickProbe
         if (latenessMs > 5)
             LateTicks++;
         // A pause is the tick being late by more than a whole frame.
-        if (latenessMs > 20)
+        if (latenessMs > AudioConstants.FrameDurationMs)
             Hiccups++;
     }
 

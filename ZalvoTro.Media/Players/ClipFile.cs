@@ -59,18 +59,18 @@ public static class ClipFile
             // Clips are mono: a stereo file is averaged.
             samples = new StereoToMonoSampleProvider(samples) { LeftVolume = 0.5f, RightVolume = 0.5f };
         }
-        if (samples.WaveFormat.SampleRate != 48_000)
+        if (samples.WaveFormat.SampleRate != AudioConstants.SampleRate)
         {
-            samples = new WdlResamplingSampleProvider(samples, 48_000);
+            samples = new WdlResamplingSampleProvider(samples, AudioConstants.SampleRate);
         }
-        var collected = new List<float>((int)Math.Min(int.MaxValue, reader.TotalTime.TotalSeconds * 48_000 + 4096));
+        var collected = new List<float>((int)Math.Min(int.MaxValue, reader.TotalTime.TotalSeconds * AudioConstants.SampleRate + 4096));
         var buffer = new float[48_000];
         int read;
         while ((read = samples.Read(buffer.AsSpan())) > 0)
         {
             collected.AddRange(buffer.AsSpan(0, read));
             // MP3 container time is a header guess: the decoded length is the one that counts.
-            if (collected.Count > MaxLength.TotalSeconds * 48_000)
+            if (collected.Count > MaxLength.TotalSeconds * AudioConstants.SampleRate)
             {
                 throw new ClipException($"A clip is at most {MaxLength.TotalMinutes:0} minutes.");
             }
@@ -89,7 +89,7 @@ public static class ClipFile
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string next = path + ".tmp";
-        using (var writer = new WaveFileWriter(next, WaveFormat.CreateIeeeFloatWaveFormat(48_000, 1)))
+        using (var writer = new WaveFileWriter(next, WaveFormat.CreateIeeeFloatWaveFormat(AudioConstants.SampleRate, 1)))
         {
             writer.WriteSamples(samples, 0, samples.Length);
         }
@@ -99,7 +99,7 @@ public static class ClipFile
     public static float[] Load(string path)
     {
         using var reader = new WaveFileReader(path);
-        if (reader.WaveFormat.SampleRate != 48_000 || reader.WaveFormat.Channels != 1)
+        if (reader.WaveFormat.SampleRate != AudioConstants.SampleRate || reader.WaveFormat.Channels != 1)
         {
             throw new ClipException($"'{Path.GetFileName(path)}' is not a 48 kHz mono clip.");
         }

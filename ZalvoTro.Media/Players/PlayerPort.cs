@@ -9,7 +9,7 @@ public sealed class PlayerPort : IAudioPort
     public PlayerPort(string endpointId)
     {
         EndpointId = endpointId;
-        InputFrame = new float[960];
+        InputFrame = new float[AudioConstants.SamplesPerFrame];
         InputLevel = new LevelAccumulator();
         OutputLevel = new LevelAccumulator();
         _settings = new ProcessingSettings(0f, null, -36f, null);
@@ -148,7 +148,7 @@ public sealed class PlayerPort : IAudioPort
 
         internal InputProcessor Processor { get; } = new();
 
-        public float[] Frame { get; } = new float[960];
+        public float[] Frame { get; } = new float[AudioConstants.SamplesPerFrame];
     }
 
     /// <summary>Enough to fade a clip out without a click: 10 ms.</summary>

@@ -7,7 +7,7 @@ namespace ZalvoTro.Media.SoundCards;
 /// </summary>
 public sealed class SoundCardPort : IAudioPort
 {
-    private const int FrameSize = 960;
+    private const int FrameSize = AudioConstants.SamplesPerFrame;
 
     public string EndpointId { get; }
     public InputTap? Input { get; }

@@ -115,9 +115,9 @@ public sealed class InputTap : SoundCardTap
     public override AudioDirection Direction => AudioDirection.Input;
 
     private bool _primed;
-    private readonly SpscRing _ring = new((int)(48_000 * RingSeconds));
-    private readonly DriftResampler _resampler = new(48_000, 48_000.0);
-    private int _resamplerRate = 48_000;
+    private readonly SpscRing _ring = new((int)(AudioConstants.SampleRate * RingSeconds));
+    private readonly DriftResampler _resampler = new(AudioConstants.SampleRate, AudioConstants.SampleRate);
+    private int _resamplerRate = AudioConstants.SampleRate;
     private float[] _channel = Array.Empty<float>(), _converted = Array.Empty<float>();
 
     internal void Capture(ReadOnlySpan<float> interleaved, int channels, int deviceRate)
@@ -151,7 +151,7 @@ public sealed class InputTap : SoundCardTap
         if (deviceRate != _resamplerRate)
         {
             // Follows the new device rate; the steering starts over.
-            _resampler.SetRates(deviceRate, 48_000.0);
+            _resampler.SetRates(deviceRate, AudioConstants.SampleRate);
             _resamplerRate = deviceRate;
             Controller.Reset();
         }
@@ -165,13 +165,13 @@ public sealed class InputTap : SoundCardTap
         {
             CountOverrun();
         }
-        _resampler.Correction = Steer(_ring.Count, 48_000);
+        _resampler.Correction = Steer(_ring.Count, AudioConstants.SampleRate);
     }
 
     /// <summary>Fills <paramref name="frame"/> with 48 kHz audio; false when there is not enough.</summary>
     public bool Read(float[] frame)
     {
-        int target = (int)(Controller.TargetSeconds * 48_000);
+        int target = (int)(Controller.TargetSeconds * AudioConstants.SampleRate);
         int available = _ring.Count;
         if (!_primed)
         {
@@ -188,7 +188,7 @@ public sealed class InputTap : SoundCardTap
             CountUnderrun();
             return false;
         }
-        if (available > target + (int)(0.1 * 48_000))
+        if (available > target + (int)(HighWaterSeconds * AudioConstants.SampleRate))
         {
             _ring.Skip(available - target);
             CountOverrun();
@@ -205,9 +205,9 @@ public sealed class InputTap : SoundCardTap
 public sealed class OutputTap : SoundCardTap
 {
     private bool _primed;
-    private SpscRing _ring = new((int)(48_000 * RingSeconds));  // replaced when the device runs at another rate
-    private readonly DriftResampler _resampler = new(48_000.0, 48_000.0);
-    private int _ringRate = 48_000;
+    private SpscRing _ring = new((int)(AudioConstants.SampleRate * RingSeconds));  // replaced when the device runs at another rate
+    private readonly DriftResampler _resampler = new(AudioConstants.SampleRate, AudioConstants.SampleRate);
+    private int _ringRate = AudioConstants.SampleRate;
     private float[] _converted = Array.Empty<float>();
 
     public OutputTap(string deviceId, string deviceName, int channel, int channels = 1, double targetSeconds = 0.04) : base(deviceId, deviceName, channel, targetSeconds, channels) { }
@@ -225,7 +225,7 @@ public sealed class OutputTap : SoundCardTap
         if (rate != _ringRate)
         {
             // A new ring for the new rate: frames queued at the old rate are dropped, not played late.
-            _resampler.SetRates(48_000.0, rate);
+            _resampler.SetRates(AudioConstants.SampleRate, rate);
             _ringRate = rate;
             Volatile.Write(ref _ring, new SpscRing((int)(rate * RingSeconds)));
             Controller.Reset();     // the drift beneath it has just restarted
