@@ -122,7 +122,7 @@ public sealed class ZalvoTroSystem
 
     private RoutingState _lastRouting = RoutingEngine.Compute(new ZalvoTroConfig(), new KeyEngine(), new Dictionary<string, string>(), null);
     private HashSet<(string Endpoint, int Key)> _activeTalk = new();
-    private readonly Dictionary<(string Endpoint, string Pin), (int Failures, DateTime LockedUntil)> _pinFailures = new();
+    private readonly Dictionary<(string Endpoint, string Address), (int Failures, DateTime LockedUntil)> _pinFailures = new();
     private readonly SemaphoreSlim _pinChecks = new(2, 2);
 
     public ZalvoTroSystem(ZalvoTro.Core.IConfigRepository repository, MixerEngine mixer, MediaOptions baseMediaOptions,
@@ -773,7 +773,7 @@ public sealed class ZalvoTroSystem
                 foreach (var key in _pinFailures.Keys.Where(k => k.Endpoint == oldId).ToList())
                 {
                     _pinFailures.Remove(key, out var failures);
-                    _pinFailures[(newId, key.Pin)] = failures;
+                    _pinFailures[(newId, key.Address)] = failures;
                 }
                 _activeTalk = _activeTalk.Select(t => t.Endpoint == oldId ? (newId, t.Key) : t).ToHashSet();
             }
