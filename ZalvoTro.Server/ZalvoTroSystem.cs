@@ -1503,7 +1503,7 @@ public sealed class ZalvoTroSystem
                 keys = endpoint.Keys.OrderBy(k => k.Index).Select(k =>
                 {
                     var s = state.Keys.FirstOrDefault(s => s.Index == k.Index);
-                    var pin = KeyPresenceLocked(endpointId, k);
+                    var presence = KeyPresenceLocked(endpointId, k);
                     var playRemaining = k.Mode == KeyMode.Play ? RemainingLocked(k) : null;
                     return new
                     {
@@ -1518,9 +1518,9 @@ public sealed class ZalvoTroSystem
                         talkerName = s?.TalkerName,
                         playing = playRemaining.HasValue,
                         playRemainingMs = playRemaining,
-                        online = pin?.Online,
-                        total = pin?.Total,
-                        me = pin?.Me ?? false,
+                        online = presence?.Online,
+                        total = presence?.Total,
+                        me = presence?.Me ?? false,
                         target = k.Target is null ? null : new
                         {
                             kind = k.Target.Kind.ToString(),
