@@ -1204,7 +1204,7 @@ public sealed class ZalvoTroSystem
             return;
         }
         player.Play(clip.Id, samples, clip.GainDb);
-        var duration = TimeSpan.FromSeconds(samples.Length / 48000d);
+        var duration = TimeSpan.FromSeconds(samples.Length / (double)AudioConstants.SampleRate);
         var playing = new Playing { EndsUtc = DateTime.UtcNow + duration };
         playing.Timer = new Timer(_ => ClipEnded(playingKey, playing), null, duration, Timeout.InfiniteTimeSpan);
         _playing[playingKey] = playing;
