@@ -334,9 +334,9 @@ public static partial class ConfigValidator
                     if (key.Mode == KeyMode.Play)
                     {
                         // A key plays exactly one recording of one player.
-                        if (key.Target is not { Kind: TargetKind.Endpoint } self
+                        if (key.Target is not { Kind: TargetKind.Endpoint } player
                             || key.AdditionalTargets.Count > 0
-                            || config.FindEndpoint(self.Id) is not { Kind: EndpointKind.Player })
+                            || config.FindEndpoint(player.Id) is not { Kind: EndpointKind.Player })
                         {
                             return $"Role '{endpoint.Id}': key {key.Index + 1} plays a recording, so its target is one player.";
                         }
@@ -346,7 +346,7 @@ public static partial class ConfigValidator
                             continue;
                         }
 
-                        return $"Role '{endpoint.Id}': key {key.Index + 1} plays a recording the player '{self.Id}' does not have.";
+                        return $"Role '{endpoint.Id}': key {key.Index + 1} plays a recording the player '{player.Id}' does not have.";
                     }
 
                     if (key.Clip is not null)
