@@ -505,8 +505,7 @@ public sealed class ZalvoTroSystem
     private static void CheckNewEndpointId(ZalvoTroConfig config, string id, EndpointConfig? except)
     {
         if (!ConfigValidator.IsValidEndpointId(id))
-            throw new InvalidOperationException("Role ids may contain only letters (a-z, A-Z), digits, '-' and '_', " +
-                                                "start with a letter or digit, max 64 characters.");
+            throw new InvalidOperationException(ConfigValidator.EndpointIdRule);
         if (config.Endpoints.Any(e => !ReferenceEquals(e, except) && string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase)))
             throw new ApiErrorException(ApiError.Conflict($"Role id '{id}' is already in use."));
     }
@@ -535,8 +534,7 @@ public sealed class ZalvoTroSystem
             if (existing is null)
             {
                 if (!ConfigValidator.IsValidGroupId(group.Id))
-                    throw new InvalidOperationException("Group ids may contain only letters (a-z, A-Z), digits, '-' and '_', " +
-                                                        "start with a letter or digit, max 64 characters.");
+                    throw new InvalidOperationException(ConfigValidator.GroupIdRule);
                 if (config.Groups.Any(g => string.Equals(g.Id, group.Id, StringComparison.OrdinalIgnoreCase)))
                     throw new ApiErrorException(ApiError.Conflict($"Group id '{group.Id}' is already in use."));
                 config.Groups.Add(group);
