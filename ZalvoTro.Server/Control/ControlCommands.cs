@@ -52,14 +52,12 @@ public static class ControlCommands
         // Checked like a press, so an offline panel or an unknown key is refused.
         public static ApiError? Listen(ZalvoTroSystem system, string endpointId, int index)
         {
-            var failure = CheckKey(system, endpointId, index);
-            return failure ?? system.OnListenToggle(endpointId, index);
+            return CheckKey(system, endpointId, index) ?? system.OnListenToggle(endpointId, index);
         }
 
         public static ApiError? Call(ZalvoTroSystem system, string endpointId, int index)
         {
-            var failure = CheckKey(system, endpointId, index);
-            return failure ?? system.OnCall(endpointId, index);
+            return CheckKey(system, endpointId, index) ?? system.OnCall(endpointId, index);
         }
 
         public static ApiError? OnAir(ZalvoTroSystem system, string endpointId, string mode) => mode switch
